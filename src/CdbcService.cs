@@ -3,6 +3,7 @@ using CdbcServiceUtils.Common;
 using CdbcServiceUtils.Utils;
 using System;
 using System.Linq;
+using System.Net;
 using System.ServiceModel;
 using System.ServiceModel.Channels;
 using System.Web;
@@ -80,9 +81,9 @@ namespace Cdbc.Service
             if (messageProperties.Keys.Contains(HttpRequestMessageProperty.Name) == true)
             {
                 HttpRequestMessageProperty reqproperty = messageProperties[HttpRequestMessageProperty.Name] as HttpRequestMessageProperty;
-                if (reqproperty != null && reqproperty.Headers["X-Forwarded-For"] != null)
+                if (reqproperty != null && reqproperty.Headers["X-Forwarded-For"] != null && IPAddress.IsLoopback(IPAddress.Parse((messageProperties[RemoteEndpointMessageProperty.Name] as RemoteEndpointMessageProperty).Address)))
                 {
-                    info.IpAddress = reqproperty.Headers["X-Forwarded-For"];
+                    info.IpAddress = reqproperty.Headers["X-Forwarded-For"].Split(',').Last().Trim();
                 }
             }
 
